@@ -229,7 +229,7 @@ namespace ExifLib
                     r.Offset = (r.Offset << 8);
                     r.Offset = r.Offset + buffer[11]; 
                 }
-                if (((long)((UInt64)(r.Offset) + (UInt64)(r.Size)) < stream.Length) 
+                if (((long)((UInt64)(r.Offset) + (UInt64)(r.Size)) <= stream.Length) 
                 && (r.TagType == 2))
                 {
                		records.Add(r);
