@@ -81,12 +81,10 @@ namespace ExifLib
             }
             if (str.Length == 10)
             {
-                result = DateTime.ParseExact(str, @"yyyy:MM:dd", CultureInfo.InvariantCulture);
-                return true;
+                return DateTime.TryParseExact(str, @"yyyy:MM:dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out result);
             }
 
-             result = DateTime.ParseExact(str, @"yyyy:MM:dd HH:mm:ss", CultureInfo.InvariantCulture);
-             return true;
+             return DateTime.TryParseExact(str, @"yyyy:MM:dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out result);
         }
 
         public String GetCameraName()

@@ -56,13 +56,17 @@ namespace ExifLib
         }
 
         [Fact]
-        public void ReadsDateAloneAndGivesMinValueForZeroDate()
+        public void ReadsDateAloneAndGivesMinValueForZeroOrMalformedDate()
         {
             using (TiffReader reader = new TiffReader(WriteTiff(false, (306, "2018:12:24"))))
             {
                 Assert.Equal(new DateTime(2018, 12, 24), reader.GetDateTime());
             }
             using (TiffReader reader = new TiffReader(WriteTiff(true, (306, "0000:00:00 00:00:00"))))
+            {
+                Assert.Equal(DateTime.MinValue, reader.GetDateTime());
+            }
+            using (TiffReader reader = new TiffReader(WriteTiff(false, (306, "2021:07:14 09:30:05\0"))))
             {
                 Assert.Equal(DateTime.MinValue, reader.GetDateTime());
             }
