@@ -124,15 +124,15 @@ namespace ExifLib
 
             stream.Read(HeaderBlock, 0, 0x08);
 
-            UInt16 reader_id = BitConverter.ToUInt16(HeaderBlock, 0);
-            UInt16 tag_mark = BitConverter.ToUInt16(HeaderBlock, 2);
+            UInt16 byte_order = BitConverter.ToUInt16(HeaderBlock, 0);
+            UInt16 magic_number = BitConverter.ToUInt16(HeaderBlock, 2);
 
-            if (reader_id == 0x4949 /*II:Intel*/ && (tag_mark == 0x002a))             
+            if (byte_order == 0x4949 /*II:Intel*/ && (magic_number == 0x002a))             
             {
                 IsTiff = true;
                 tiff_type = 1;
             }
-            else if (reader_id == 0x4d4d /*MM:Motorola*/ && (tag_mark == 0x2a00))  
+            else if (byte_order == 0x4d4d /*MM:Motorola*/ && (magic_number == 0x2a00))  
             {
                 IsTiff = true;
                 tiff_type = 2;
