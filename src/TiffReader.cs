@@ -122,7 +122,7 @@ namespace ExifLib
 
             i = 0;
 
-            stream.Read(HeaderBlock, 0, 0x08);
+            stream.Read(HeaderBlock, 0, HeaderBlock.Length);
 
             UInt16 byte_order = BitConverter.ToUInt16(HeaderBlock, 0);
             UInt16 magic_number = BitConverter.ToUInt16(HeaderBlock, 2);
@@ -194,7 +194,7 @@ namespace ExifLib
 
 	        for (int i=0; i< field_count; i++)
             {
-                stream.Read(buffer, 0, 12);
+                stream.Read(buffer, 0, buffer.Length);
 
                 r = new Record();
                 if (tiff_type == 1)
