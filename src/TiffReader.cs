@@ -49,7 +49,7 @@ namespace ExifLib
                     {
                         Byte[] buffer = new Byte[records[i].Size];
 
-                        stream.Position = (long)(records[i].Offset);
+                        stream.Position = records[i].Offset;
                         stream.Read(buffer, 0, buffer.Length);
 	                    str = System.Text.Encoding.UTF8.GetString(buffer);
                         if (str[str.Length - 1] == 0)
@@ -100,7 +100,7 @@ namespace ExifLib
                     {
                         Byte[] buffer = new Byte[records[i].Size];
 
-                        stream.Position = (long)(records[i].Offset);
+                        stream.Position = records[i].Offset;
                         stream.Read(buffer, 0, buffer.Length);
 	                    str = System.Text.Encoding.UTF8.GetString(buffer);
                         if (str[str.Length - 1] == 0)
@@ -119,8 +119,6 @@ namespace ExifLib
         {
             Byte[] HeaderBlock = new byte[8];
             int i;
-
-            i = 0;
 
             stream.Read(HeaderBlock, 0, HeaderBlock.Length);
 
@@ -181,7 +179,7 @@ namespace ExifLib
 
             stream.Read(buffer, 0, 2);
 
-	        int field_count = 0; 
+	        int field_count;
             if (tiff_type == 1)
             {
                 field_count = BitConverter.ToUInt16(buffer, 0);
@@ -207,10 +205,10 @@ namespace ExifLib
                 else
                 {
                     r.tagId = buffer[0];
-                    r.tagId = (UInt16)((UInt16)(r.tagId) << 8);
+                    r.tagId = (UInt16)(r.tagId << 8);
                     r.tagId = (UInt16)(r.tagId + buffer[1]);
                     r.TagType = buffer[2];
-                    r.TagType = (UInt16)((UInt16)(r.TagType) << 8);
+                    r.TagType = (UInt16)(r.TagType << 8);
                     r.TagType = (UInt16)(r.TagType + buffer[3]);
                     r.Size = buffer[4];
                     r.Size = (r.Size << 8);
